@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Flasher.Downloads.Package;
+using SharpCompress.Compressors.Xz;
+using Serilog;
+
+namespace Flasher.Downloads.Formats.LZMA
+{
+	/// <summary>
+	/// Selected for archives ending in .xz; the image is the whole decompressed stream.
+	/// </summary>
+	public class XzPackageReader : IPackageReader
+	{
+		private readonly ILogger _logger;
+
+
+		public string FileExtension => ".xz";
+
+
+		public XzPackageReader(ILogger logger)
+		{
+			this._logger = logger;
+		}
+
+
+		public async Task<ArchiveInfo> ReadPackageArchive(Package.FileInfo fileInfo, Stream fileSteam, CancellationToken cancelToken)
+		{
+			ulong uncompressedSize = 0;
+
+			try
+			{
+				// The size lookup also rewinds the stream to the start, which the decompressor
+				// below depends on.
+				uncompressedSize = await Task.Run(() => XzFileInfo.GetUncompressedSize(fileSteam), cancelToken);
+			}
+			catch (Exception e)
+			{
+				// A failed size lookup is only logged, leaving the size at zero, so callers may
+				// receive a size of zero.
+				_logger.Warning(e, "Failed to calculate uncompressed XZ archive size of file {FileName}", fileInfo.FileName);
+			}
+
+			Stream imageStream = await Task.Run(() => new XZStream(fileSteam), cancelToken);
+
+			// Sizes above long.MaxValue become negative in this cast.
+			return new ArchiveInfo(imageStream, (long)uncompressedSize);
+		}
+	}
+}
