@@ -1,5 +1,4 @@
 using System;
-using Flasher.Downloads.Package;
 using SharpCompress.Archives.Zip;
 using System.IO;
 using System.Linq;

@@ -1,0 +1,11 @@
+using System;
+
+namespace Flasher.Downloads
+{
+    public class HashSumMismatchException : Exception
+    {
+        public HashSumMismatchException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Flasher.Images
+{
+    public enum InstallationType
+    {
+        BootImage
+    }
+}

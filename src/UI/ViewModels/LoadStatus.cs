@@ -1,0 +1,10 @@
+namespace Flasher.UI.ViewModels
+{
+    public enum LoadStatus
+    {
+        Loading,
+        Loaded,
+        LoadedError,
+        Error
+    }
+}

@@ -1,0 +1,100 @@
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Flasher.Downloads;
+using Flasher.UI.ViewModels;
+using Xunit;
+
+namespace Flasher.Tests
+{
+    public class ImageDownloadTests
+    {
+        private static async Task<byte[]> GetImage(Rig rig, Package package)
+        {
+            ImageFile imageFile = await rig.ImageStorage.GetPackageImage(package, CancellationToken.None);
+            using (var contents = new MemoryStream())
+            using (imageFile.Stream)
+            {
+                await imageFile.Stream.CopyToAsync(contents);
+                Assert.Equal(imageFile.Size, contents.Length);
+                return contents.ToArray();
+            }
+        }
+
+        [Fact]
+        public async Task XzAndZipPackagesGiveTheImageThenComeFromTheCache()
+        {
+            using (var rig = new Rig())
+            {
+                byte[] xzImage = Rig.MakeImage(300000);
+                byte[] zipImage = Rig.MakeImage(200000);
+                rig.AddPackage("1.2", "cyreto-1.2.img.xz", xzImage);
+                rig.AddPackage("1.3", "cyreto-1.3.zip", zipImage);
+                Manifest manifest = await rig.Registry.GetManifest();
+
+                Assert.Equal(xzImage, await GetImage(rig, manifest.Packages[0]));
+                Assert.Equal(zipImage, await GetImage(rig, manifest.Packages[1]));
+                Assert.Empty(Directory.GetFiles(rig.TempDir));
+
+                rig.StopServer();
+                Assert.Equal(xzImage, await GetImage(rig, manifest.Packages[0]));
+            }
+        }
+
+        [Fact]
+        public async Task WrongHashSumFailsAndDeletesTheDownload()
+        {
+            using (var rig = new Rig())
+            {
+                rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(1000), md5: new string('0', 32));
+                Manifest manifest = await rig.Registry.GetManifest();
+
+                await Assert.ThrowsAsync<HashSumMismatchException>(() => rig.ImageStorage.GetPackageImage(manifest.Packages[0], CancellationToken.None));
+                Assert.Empty(Directory.GetFiles(rig.TempDir));
+            }
+        }
+
+        [Fact]
+        public async Task CancelRightAfterStartEndsTheWritePage()
+        {
+            using (var rig = new Rig())
+            {
+                rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(3000000));
+                string drive = rig.AddDrive("usb.img", 8 << 20);
+                var app = rig.StartApp();
+                var wizard = (WizardViewModel)app.CurrentPageViewModel;
+                await Rig.WaitUntil(() => wizard.LoadStatus == LoadStatus.Loaded);
+                await Rig.GoToDriveStep(wizard);
+
+                wizard.NextStepCommand.Execute(null);
+                var write = (WriteViewModel)app.CurrentPageViewModel;
+                write.CancelCommand.Execute(null);
+
+                await Rig.WaitUntil(() => write.IsFinished || write.HasError);
+                Assert.True(write.IsFinished);
+                Assert.Equal(ErrorType.NoError, write.ErrorType);
+                Assert.All(File.ReadAllBytes(drive), b => Assert.Equal(0xAB, b));
+            }
+        }
+
+        [Fact]
+        public async Task PackageMissingOnTheServerIsADownloadError()
+        {
+            using (var rig = new Rig())
+            {
+                rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(1000));
+                File.Delete(Path.Combine(rig.ServerDir, "cyreto-1.2.img.xz"));
+                rig.AddDrive("usb.img", 8 << 20);
+                var app = rig.StartApp();
+                var wizard = (WizardViewModel)app.CurrentPageViewModel;
+                await Rig.WaitUntil(() => wizard.LoadStatus == LoadStatus.Loaded);
+                await Rig.GoToDriveStep(wizard);
+
+                wizard.NextStepCommand.Execute(null);
+                var write = (WriteViewModel)app.CurrentPageViewModel;
+                await Rig.WaitUntil(() => write.IsFinished || write.HasError);
+                Assert.Equal(ErrorType.DownloadError, write.ErrorType);
+            }
+        }
+    }
+}
