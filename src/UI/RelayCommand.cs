@@ -12,7 +12,7 @@ namespace Flasher.UI
 
         public RelayCommand(Action<object> execute, Predicate<object>? canExecute = null)
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _execute = execute;
             _canExecute = canExecute;
         }
 

@@ -11,7 +11,7 @@ namespace Flasher.Tests
     {
         private static async Task<byte[]> GetImage(Rig rig, Package package)
         {
-            ImageFile imageFile = await rig.ImageStorage.GetPackageImage(package, CancellationToken.None);
+            ImageFile imageFile = (await rig.ImageStorage.GetPackageImage(package, CancellationToken.None))!;
             using (var contents = new MemoryStream())
             using (imageFile.Stream)
             {
@@ -61,13 +61,7 @@ namespace Flasher.Tests
             {
                 rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(3000000));
                 string drive = rig.AddDrive("usb.img", 8 << 20);
-                var app = rig.StartApp();
-                var wizard = (WizardViewModel)app.CurrentPageViewModel;
-                await Rig.WaitUntil(() => wizard.LoadStatus == LoadStatus.Loaded);
-                await Rig.GoToDriveStep(wizard);
-
-                wizard.NextStepCommand.Execute(null);
-                var write = (WriteViewModel)app.CurrentPageViewModel;
+                var (_, write) = await rig.StartWrite();
                 write.CancelCommand.Execute(null);
 
                 await Rig.WaitUntil(() => write.IsFinished || write.HasError);
@@ -85,13 +79,7 @@ namespace Flasher.Tests
                 rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(1000));
                 File.Delete(Path.Combine(rig.ServerDir, "cyreto-1.2.img.xz"));
                 rig.AddDrive("usb.img", 8 << 20);
-                var app = rig.StartApp();
-                var wizard = (WizardViewModel)app.CurrentPageViewModel;
-                await Rig.WaitUntil(() => wizard.LoadStatus == LoadStatus.Loaded);
-                await Rig.GoToDriveStep(wizard);
-
-                wizard.NextStepCommand.Execute(null);
-                var write = (WriteViewModel)app.CurrentPageViewModel;
+                var (_, write) = await rig.StartWrite();
                 await Rig.WaitUntil(() => write.IsFinished || write.HasError);
                 Assert.Equal(ErrorType.DownloadError, write.ErrorType);
             }

@@ -99,6 +99,20 @@ namespace Flasher.Tests
             return wizard;
         }
 
+        /// <summary>
+        /// Takes a new app's wizard to its end with the first package and drive; the write page
+        /// has started.
+        /// </summary>
+        public async Task<(ApplicationViewModel App, WriteViewModel Write)> StartWrite()
+        {
+            var app = StartApp();
+            var wizard = (WizardViewModel)app.CurrentPageViewModel;
+            await WaitUntil(() => wizard.LoadStatus == LoadStatus.Loaded);
+            await GoToDriveStep(wizard);
+            wizard.NextStepCommand.Execute(null);
+            return (app, (WriteViewModel)app.CurrentPageViewModel);
+        }
+
         public void StopServer() => _server.Close();
 
         /// <summary>

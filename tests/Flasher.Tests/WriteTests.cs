@@ -9,17 +9,10 @@ namespace Flasher.Tests
 {
     public class WriteTests
     {
-        private static async Task<(ApplicationViewModel, WriteViewModel)> Install(Rig rig, byte[] image, string driveName)
+        private static async Task<(ApplicationViewModel, WriteViewModel)> Install(Rig rig, byte[] image)
         {
             rig.AddPackage("1.2", "cyreto-1.2.img.xz", image);
-            var app = rig.StartApp();
-            var wizard = (WizardViewModel)app.CurrentPageViewModel;
-            await Rig.WaitUntil(() => wizard.LoadStatus == LoadStatus.Loaded);
-            await Rig.GoToDriveStep(wizard);
-            Assert.Equal(driveName, wizard.SelectedDrive!.Caption);
-
-            wizard.NextStepCommand.Execute(null);
-            var write = (WriteViewModel)app.CurrentPageViewModel;
+            var (app, write) = await rig.StartWrite();
             await Rig.WaitUntil(() => write.IsFinished || write.HasError);
             return (app, write);
         }
@@ -32,7 +25,7 @@ namespace Flasher.Tests
                 // Not a multiple of the 1 MiB buffer: the tail goes in power-of-two chunks.
                 byte[] image = Rig.MakeImage((3 << 20) + 12345);
                 string drive = rig.AddDrive("usb.img", 8 << 20);
-                var (app, write) = await Install(rig, image, "usb.img");
+                var (app, write) = await Install(rig, image);
                 Assert.Null(write.ErrorMessage);
                 Assert.True(write.IsFinished);
 
@@ -54,7 +47,7 @@ namespace Flasher.Tests
             using (var rig = new Rig())
             {
                 string drive = rig.AddDrive("small.img", 1 << 20);
-                var (_, write) = await Install(rig, Rig.MakeImage((1 << 20) + 1), "small.img");
+                var (_, write) = await Install(rig, Rig.MakeImage((1 << 20) + 1));
                 Assert.Equal(ErrorType.WriteError, write.ErrorType);
                 Assert.Contains("Not enough space on target drive", write.ErrorMessage);
                 Assert.All(File.ReadAllBytes(drive), b => Assert.Equal(0xAB, b));
