@@ -120,7 +120,15 @@ namespace Flasher.Downloads
             using (cancelToken.Register(client.CancelAsync))
             {
                 client.DownloadProgressChanged += (_, e) => DownloadProgress?.Invoke(e);
-                await client.DownloadFileTaskAsync(new Uri(GetPackageUrl(package)), filePath);
+                try
+                {
+                    await client.DownloadFileTaskAsync(new Uri(GetPackageUrl(package)), filePath);
+                }
+                catch (WebException) when (cancelToken.IsCancellationRequested)
+                {
+                    // WebClient ends a canceled download with a WebException.
+                    throw new OperationCanceledException("Download was canceled", cancelToken);
+                }
             }
 
             return filePath;

@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Flasher.Downloads;
+using Flasher.UI.Mediators;
 using Flasher.UI.ViewModels;
 using Xunit;
 
@@ -31,9 +33,17 @@ namespace Flasher.Tests
                 rig.AddPackage("1.2", "cyreto-1.2.img.xz", xzImage);
                 rig.AddPackage("1.3", "cyreto-1.3.zip", zipImage);
                 Manifest manifest = await rig.Registry.GetManifest();
+                // Both archives tell the image's size, so extraction reports up to it.
+                var extracted = new List<long>();
+                rig.ImageStorage.ProgressChange += p =>
+                {
+                    if (p.Operation == ImageStorageMediator.OperationType.Extracting && !p.IsIndeterminate && p.CurrentCount == p.TotalCount)
+                        extracted.Add(p.TotalCount);
+                };
 
                 Assert.Equal(xzImage, await GetImage(rig, manifest.Packages[0]));
                 Assert.Equal(zipImage, await GetImage(rig, manifest.Packages[1]));
+                Assert.Equal(new long[] { xzImage.Length, zipImage.Length }, extracted);
                 Assert.Empty(Directory.GetFiles(rig.TempDir));
 
                 rig.StopServer();
@@ -55,20 +65,31 @@ namespace Flasher.Tests
         }
 
         [Fact]
-        public async Task CancelRightAfterStartEndsTheWritePage()
+        public async Task CancelEndsTheWritePage()
         {
             using (var rig = new Rig())
             {
-                rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(3000000));
+                rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(1000));
                 string drive = rig.AddDrive("usb.img", 8 << 20);
+
+                // Right after the start, and while the download waits for the server.
                 var (_, write) = await rig.StartWrite();
                 write.CancelCommand.Execute(null);
+                await AssertCanceled(write, drive);
 
-                await Rig.WaitUntil(() => write.IsFinished || write.HasError);
-                Assert.True(write.IsFinished);
-                Assert.Equal(ErrorType.NoError, write.ErrorType);
-                Assert.All(File.ReadAllBytes(drive), b => Assert.Equal(0xAB, b));
+                rig.HoldDownloads = true;
+                (_, write) = await rig.StartWrite();
+                await rig.PackageRequested.Task;
+                write.CancelCommand.Execute(null);
+                await AssertCanceled(write, drive);
             }
+        }
+
+        private static async Task AssertCanceled(WriteViewModel write, string drive)
+        {
+            await Rig.WaitUntil(() => write.IsFinished || write.HasError);
+            Assert.True(write.IsFinished, write.ErrorMessage);
+            Assert.All(File.ReadAllBytes(drive), b => Assert.Equal(0xAB, b));
         }
 
         [Fact]

@@ -37,6 +37,14 @@ namespace Flasher.Tests
         private readonly string _root = Directory.CreateTempSubdirectory("flasher-").FullName;
         private readonly HttpListener _server = new HttpListener();
         private readonly List<string> _manifestLines = new List<string>();
+        private readonly TaskCompletionSource _released = new TaskCompletionSource();
+
+        /// <summary>
+        /// Set, the server completes PackageRequested on a package's download, and holds its answer
+        /// until disposed.
+        /// </summary>
+        public bool HoldDownloads { get; set; }
+        public TaskCompletionSource PackageRequested { get; } = new TaskCompletionSource();
 
         public string ServerDir => Path.Combine(_root, "server");
         public string DrivesDir => Path.Combine(_root, "drives");
@@ -207,6 +215,11 @@ namespace Flasher.Tests
                     return;
                 }
                 response.ContentLength64 = new FileInfo(path).Length;
+                if (HoldDownloads && context.Request.HttpMethod == "GET" && !path.EndsWith(".txt"))
+                {
+                    PackageRequested.TrySetResult();
+                    await _released.Task;
+                }
                 if (context.Request.HttpMethod != "HEAD")
                 {
                     try
@@ -216,9 +229,9 @@ namespace Flasher.Tests
                             await file.CopyToAsync(response.OutputStream);
                         }
                     }
-                    catch (HttpListenerException)
+                    catch (Exception)
                     {
-                        // the client went away (a cancelled download)
+                        // the client went away (a canceled download)
                     }
                 }
             }
@@ -226,6 +239,7 @@ namespace Flasher.Tests
 
         public void Dispose()
         {
+            _released.TrySetResult();
             _server.Close();
             Directory.Delete(_root, true);
         }
