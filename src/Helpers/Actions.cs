@@ -36,7 +36,6 @@ namespace Flasher.Helpers
                     {
                         return result;
                     }
-                    logger.Debug("Attempt {Attempt}/{Attempts} gave no result", attempt, attempts);
                 }
                 catch (Exception e) when (attempt < attempts)
                 {

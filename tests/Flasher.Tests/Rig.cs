@@ -18,7 +18,6 @@ using Flasher.UI;
 using Flasher.UI.Mediators;
 using Flasher.UI.ViewModels;
 using Serilog;
-using Serilog.Core;
 using Xunit;
 
 // The stand-ins read their drives folder from one environment variable of the process.

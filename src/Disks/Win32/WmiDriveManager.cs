@@ -89,7 +89,6 @@ namespace Flasher.Disks.Win32
 		public void CheckAvailableSpace(string path, long bytes)
 		{
 			var driveInfo = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path))!);
-			_logger.Debug("{FreeBytes} bytes free on {Volume}, {Bytes} needed", driveInfo.AvailableFreeSpace, driveInfo.RootDirectory.FullName, bytes);
 			if (driveInfo.AvailableFreeSpace < bytes)
 			{
 				throw new InsufficientSpaceException(driveInfo.RootDirectory.FullName, bytes);
@@ -125,7 +124,6 @@ namespace Flasher.Disks.Win32
 				drives.Add(drive);
 			}
 
-			_logger.Debug("Found {DriveCount} drives", drives.Count);
 			return drives;
 		}
 
