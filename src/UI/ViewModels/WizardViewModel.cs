@@ -295,16 +295,18 @@ namespace Flasher.UI.ViewModels
         {
             // Runs before the null check, so even an empty callback clears the error text.
             LoadError = null;
-            if (packages == null)
-            {
-                return;
-            }
 
-            // Only a downloaded list marks loading finished. A list from any other source is shown
-            // while the status stays as it was.
+            // Only a downloaded list marks loading finished, also one that comes with no packages
+            // (offline with a cached list). A list from any other source is shown while the status
+            // stays as it was.
             if (source == PackageRegistryMediator.PackageListSource.Downloaded)
             {
                 LoadStatus = LoadStatus.Loaded;
+            }
+
+            if (packages == null)
+            {
+                return;
             }
 
             // An unchanged list keeps the current collection and the user's selection.
