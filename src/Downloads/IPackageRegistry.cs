@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -10,7 +9,7 @@ namespace Flasher.Downloads
     /// </summary>
     public interface IPackageRegistry
     {
-        event Action<DownloadProgressChangedEventArgs>? DownloadProgress;
+        event Action<PackageDownloadProgress>? DownloadProgress;
 
         Task<Manifest> GetManifest();
 

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Flasher.Helpers.Extensions;
+using Flasher.Helpers.IO;
 using Serilog;
 
 namespace Flasher.Downloads
@@ -21,8 +22,9 @@ namespace Flasher.Downloads
     {
         private const int ManifestFieldCount = 3;
         private const int Md5Length = 32;
+        private const int DownloadBufferSize = 81920;
 
-        public event Action<DownloadProgressChangedEventArgs>? DownloadProgress;
+        public event Action<PackageDownloadProgress>? DownloadProgress;
 
         private readonly ILogger _logger;
         private readonly HttpClient _httpClient;
@@ -96,10 +98,7 @@ namespace Flasher.Downloads
                 {
                     using (HttpResponseMessage response = await _httpClient.SendAsync(request, cancelToken))
                     {
-                        if (!response.IsSuccessStatusCode)
-                        {
-                            throw new WebException($"Server answered {(int)response.StatusCode} {response.ReasonPhrase} for {package.File.FileName}");
-                        }
+                        CheckStatus(response, package);
                         return response.Content.Headers.ContentLength ?? 0;
                     }
                 }
@@ -116,22 +115,39 @@ namespace Flasher.Downloads
             string filePath = Path.Combine(directory, package.File.FileName);
             _logger.Information("Downloading {PackageUrl} to '{FilePath}'...", GetPackageUrl(package), filePath);
 
-            using (var client = new WebClient())
-            using (cancelToken.Register(client.CancelAsync))
+            try
             {
-                client.DownloadProgressChanged += (_, e) => DownloadProgress?.Invoke(e);
-                try
+                using (HttpResponseMessage response = await _httpClient.GetAsync(GetPackageUrl(package), HttpCompletionOption.ResponseHeadersRead, cancelToken))
                 {
-                    await client.DownloadFileTaskAsync(new Uri(GetPackageUrl(package)), filePath);
+                    CheckStatus(response, package);
+                    long totalBytes = response.Content.Headers.ContentLength ?? -1;
+                    var progress = new SynchronousProgress<KeyValuePair<long, long>>(args => DownloadProgress?.Invoke(new PackageDownloadProgress
+                    {
+                        BytesReceived = args.Key,
+                        TotalBytesToReceive = args.Value
+                    }));
+                    using (Stream body = await response.Content.ReadAsStreamAsync(cancelToken))
+                    using (var file = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, DownloadBufferSize, true))
+                    {
+                        await body.CopyToAsync(totalBytes, file, DownloadBufferSize, progress, cancelToken);
+                    }
                 }
-                catch (WebException) when (cancelToken.IsCancellationRequested)
-                {
-                    // WebClient ends a canceled download with a WebException.
-                    throw new OperationCanceledException("Download was canceled", cancelToken);
-                }
+            }
+            catch (Exception e) when (e is HttpRequestException || e is IOException)
+            {
+                // A refused connection, or a body that breaks off.
+                throw new WebException(e.Message, e);
             }
 
             return filePath;
+        }
+
+        private static void CheckStatus(HttpResponseMessage response, Package package)
+        {
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new WebException($"Server answered {(int)response.StatusCode} {response.ReasonPhrase} for {package.File.FileName}");
+            }
         }
 
         private string GetPackageUrl(Package package) => $"{_baseUrl}/{package.File.FileName}";

@@ -69,17 +69,17 @@ namespace Flasher.Tests
         {
             using (var rig = new Rig())
             {
-                rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(1000));
+                rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(1 << 20));
                 string drive = rig.AddDrive("usb.img", 8 << 20);
 
-                // Right after the start, and while the download waits for the server.
+                // Right after the start, and while the body comes in, the server holding the rest.
                 var (_, write) = await rig.StartWrite();
                 write.CancelCommand.Execute(null);
                 await AssertCanceled(write, drive);
 
                 rig.HoldDownloads = true;
                 (_, write) = await rig.StartWrite();
-                await rig.PackageRequested.Task;
+                await Rig.WaitUntil(() => write.ProgressLabel.StartsWith("Downloading image ("));
                 write.CancelCommand.Execute(null);
                 await AssertCanceled(write, drive);
             }

@@ -39,11 +39,10 @@ namespace Flasher.Tests
         private readonly TaskCompletionSource _released = new TaskCompletionSource();
 
         /// <summary>
-        /// Set, the server completes PackageRequested on a package's download, and holds its answer
-        /// until disposed.
+        /// Set, the server sends a package's headers and first 64 KiB, and holds the rest until
+        /// disposed.
         /// </summary>
         public bool HoldDownloads { get; set; }
-        public TaskCompletionSource PackageRequested { get; } = new TaskCompletionSource();
 
         public string ServerDir => Path.Combine(_root, "server");
         public string DrivesDir => Path.Combine(_root, "drives");
@@ -214,17 +213,19 @@ namespace Flasher.Tests
                     return;
                 }
                 response.ContentLength64 = new FileInfo(path).Length;
-                if (HoldDownloads && context.Request.HttpMethod == "GET" && !path.EndsWith(".txt"))
-                {
-                    PackageRequested.TrySetResult();
-                    await _released.Task;
-                }
                 if (context.Request.HttpMethod != "HEAD")
                 {
                     try
                     {
                         using (FileStream file = File.OpenRead(path))
                         {
+                            if (HoldDownloads && !path.EndsWith(".txt"))
+                            {
+                                var head = new byte[65536];
+                                await response.OutputStream.WriteAsync(head, 0, await file.ReadAsync(head));
+                                await response.OutputStream.FlushAsync();
+                                await _released.Task;
+                            }
                             await file.CopyToAsync(response.OutputStream);
                         }
                     }
