@@ -111,7 +111,6 @@ namespace Flasher.Downloads
 
         public async Task<string> DownloadPackage(Package package, string directory, CancellationToken cancelToken)
         {
-            cancelToken.ThrowIfCancellationRequested();
             string filePath = Path.Combine(directory, package.File.FileName);
             _logger.Information("Downloading {PackageUrl} to '{FilePath}'...", GetPackageUrl(package), filePath);
 
