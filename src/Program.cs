@@ -33,7 +33,8 @@ namespace Flasher
         private static void ShowCrashMessage(Exception ex)
         {
             new CrashDialog(ex).ShowDialog();
-            Application.Current.Shutdown(1);
+            Application.Current?.Shutdown(1);
+            Environment.ExitCode = 1;
         }
 
         /// <summary>
@@ -53,7 +54,7 @@ namespace Flasher
             {
                 // Satellite assemblies for a non-invariant culture are looked up under a
                 // culture-prefixed resource name.
-                dllName = $"{assemblyName.CultureInfo}\\${dllName}";
+                dllName = $"{assemblyName.CultureInfo}\\{dllName}";
             }
 
             using (Stream stream = thisAssembly.GetManifestResourceStream(dllName))

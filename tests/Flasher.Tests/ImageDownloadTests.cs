@@ -30,8 +30,10 @@ namespace Flasher.Tests
             {
                 byte[] xzImage = Rig.MakeImage(300000);
                 byte[] zipImage = Rig.MakeImage(200000);
+                byte[] paddedImage = Rig.MakeImage(100000);
                 rig.AddPackage("1.2", "cyreto-1.2.img.xz", xzImage);
                 rig.AddPackage("1.3", "cyreto-1.3.zip", zipImage);
+                rig.AddPackage("1.4", "cyreto-1.4.img.xz", paddedImage, streamPadding: true);
                 Manifest manifest = await rig.Registry.GetManifest();
                 // Both archives tell the image's size, so extraction reports up to it.
                 var extracted = new List<long>();
@@ -44,6 +46,8 @@ namespace Flasher.Tests
                 Assert.Equal(xzImage, await GetImage(rig, manifest.Packages[0]));
                 Assert.Equal(zipImage, await GetImage(rig, manifest.Packages[1]));
                 Assert.Equal(new long[] { xzImage.Length, zipImage.Length }, extracted);
+                // Stream padding hides the size, but the image still comes out whole.
+                Assert.Equal(paddedImage, await GetImage(rig, manifest.Packages[2]));
                 Assert.Empty(Directory.GetFiles(rig.TempDir));
 
                 rig.StopServer();
@@ -73,12 +77,12 @@ namespace Flasher.Tests
                 string drive = rig.AddDrive("usb.img", 8 << 20);
 
                 // Right after the start, and while the body comes in, the server holding the rest.
-                var (_, write) = await rig.StartWrite();
+                var (_, _, write) = await rig.StartWrite();
                 write.CancelCommand.Execute(null);
                 await AssertCanceled(write, drive);
 
                 rig.HoldDownloads = true;
-                (_, write) = await rig.StartWrite();
+                (_, _, write) = await rig.StartWrite();
                 await Rig.WaitUntil(() => write.ProgressLabel.StartsWith("Downloading image ("));
                 write.CancelCommand.Execute(null);
                 await AssertCanceled(write, drive);
@@ -100,7 +104,7 @@ namespace Flasher.Tests
                 rig.AddPackage("1.2", "cyreto-1.2.img.xz", Rig.MakeImage(1000));
                 File.Delete(Path.Combine(rig.ServerDir, "cyreto-1.2.img.xz"));
                 rig.AddDrive("usb.img", 8 << 20);
-                var (_, write) = await rig.StartWrite();
+                var (_, _, write) = await rig.StartWrite();
                 await Rig.WaitUntil(() => write.IsFinished || write.HasError);
                 Assert.Equal(ErrorType.DownloadError, write.ErrorType);
             }

@@ -109,22 +109,23 @@ namespace Flasher.Tests
         /// Takes a new app's wizard to its end with the first package and drive; the write page
         /// has started.
         /// </summary>
-        public async Task<(ApplicationViewModel App, WriteViewModel Write)> StartWrite()
+        public async Task<(ApplicationViewModel App, WizardViewModel Wizard, WriteViewModel Write)> StartWrite()
         {
             var app = StartApp();
             var wizard = (WizardViewModel)app.CurrentPageViewModel;
             await WaitUntil(() => wizard.LoadStatus == LoadStatus.Loaded);
             await GoToDriveStep(wizard);
             wizard.NextStepCommand.Execute(null);
-            return (app, (WriteViewModel)app.CurrentPageViewModel);
+            return (app, wizard, (WriteViewModel)app.CurrentPageViewModel);
         }
 
         public void StopServer() => _server.Close();
 
         /// <summary>
-        /// Packs the image as the file name says (.xz or .zip) into the server's folder and lists it.
+        /// Packs the image as the file name says (.xz or .zip) into the server's folder and lists it;
+        /// an .xz may end in stream padding (four zero bytes).
         /// </summary>
-        public void AddPackage(string version, string fileName, byte[] image, string? md5 = null)
+        public void AddPackage(string version, string fileName, byte[] image, string? md5 = null, bool streamPadding = false)
         {
             string archivePath = Path.Combine(ServerDir, fileName);
             string imageFileName = new Package.FileInfo { FileName = fileName }.ImageFileName;
@@ -140,6 +141,13 @@ namespace Flasher.Tests
             {
                 File.WriteAllBytes(archivePath.Substring(0, archivePath.Length - 3), image);
                 Process.Start("xz", new[] { "-z", "-f", archivePath.Substring(0, archivePath.Length - 3) }).WaitForExit();
+                if (streamPadding)
+                {
+                    using (FileStream archive = File.Open(archivePath, FileMode.Append))
+                    {
+                        archive.Write(new byte[4]);
+                    }
+                }
             }
 
             md5 ??= MD5.HashData(File.ReadAllBytes(archivePath)).ToHexString(Casing.Lower);

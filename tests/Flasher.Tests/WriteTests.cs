@@ -9,12 +9,12 @@ namespace Flasher.Tests
 {
     public class WriteTests
     {
-        private static async Task<(ApplicationViewModel, WriteViewModel)> Install(Rig rig, byte[] image)
+        private static async Task<(ApplicationViewModel, WizardViewModel, WriteViewModel)> Install(Rig rig, byte[] image)
         {
             rig.AddPackage("1.2", "cyreto-1.2.img.xz", image);
-            var (app, write) = await rig.StartWrite();
+            var (app, wizard, write) = await rig.StartWrite();
             await Rig.WaitUntil(() => write.IsFinished || write.HasError);
-            return (app, write);
+            return (app, wizard, write);
         }
 
         [Fact]
@@ -25,7 +25,7 @@ namespace Flasher.Tests
                 // Not a multiple of the 1 MiB buffer: the tail goes in power-of-two chunks.
                 byte[] image = Rig.MakeImage((3 << 20) + 12345);
                 string drive = rig.AddDrive("usb.img", 8 << 20);
-                var (app, write) = await Install(rig, image);
+                var (app, wizard, write) = await Install(rig, image);
                 Assert.Null(write.ErrorMessage);
                 Assert.True(write.IsFinished);
 
@@ -35,8 +35,10 @@ namespace Flasher.Tests
                 Assert.All(written.Skip(image.Length), b => Assert.Equal(0xAB, b));
                 Assert.Contains("FARM_HASH=" + Rig.FarmHash, File.ReadAllText(Path.Combine(drive + ".vol", "rig.conf")));
 
+                // The wizard went back to its first step when its last one finished.
+                Assert.Equal(WizardStep.ImageVersion, wizard.CurrentStep);
                 write.FinishCommand.Execute(null);
-                var wizard = Assert.IsType<WizardViewModel>(app.CurrentPageViewModel);
+                Assert.Same(wizard, app.CurrentPageViewModel);
                 Assert.Equal(WizardStep.ImageVersion, wizard.CurrentStep);
             }
         }
@@ -47,7 +49,7 @@ namespace Flasher.Tests
             using (var rig = new Rig())
             {
                 string drive = rig.AddDrive("small.img", 1 << 20);
-                var (_, write) = await Install(rig, Rig.MakeImage((1 << 20) + 1));
+                var (_, _, write) = await Install(rig, Rig.MakeImage((1 << 20) + 1));
                 Assert.Equal(ErrorType.WriteError, write.ErrorType);
                 Assert.Contains("Not enough space on target drive", write.ErrorMessage);
                 Assert.All(File.ReadAllBytes(drive), b => Assert.Equal(0xAB, b));

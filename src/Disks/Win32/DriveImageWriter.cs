@@ -103,15 +103,24 @@ namespace Flasher.Disks.Win32
 
 			List<SafeFileHandle> partitionHandles = new List<SafeFileHandle>(volumes.Count);
 
-			foreach (VolumePartitionMapping volumePartition in volumes)
+			try
 			{
-				var volume = volumePartition.Volume;
+				foreach (VolumePartitionMapping volumePartition in volumes)
+				{
+					var volume = volumePartition.Volume;
 
-				_logger.Information("Unmounting {VolumeId} ({DriveLetter}) volume in partition '{PartitionPath}'", volume.Id, volumePartition.Volume.DriveLetter, volumePartition.Partition.Path);
-				// Volumes without a drive letter are opened through their volume id instead.
-				SafeFileHandle handle = UnmountVolume(volumePartition.Volume.DriveLetter ?? volume.Id);
+					_logger.Information("Unmounting {VolumeId} ({DriveLetter}) volume in partition '{PartitionPath}'", volume.Id, volumePartition.Volume.DriveLetter, volumePartition.Partition.Path);
+					// Volumes without a drive letter are opened through their volume id instead.
+					SafeFileHandle handle = UnmountVolume(volumePartition.Volume.DriveLetter ?? volume.Id);
 
-				partitionHandles.Add(handle);
+					partitionHandles.Add(handle);
+				}
+			}
+			catch (Exception)
+			{
+				// The volumes locked and dismounted so far are released, so they do not stay locked.
+				ReleasePartitions(partitionHandles);
+				throw;
 			}
 
 			return partitionHandles;
@@ -124,7 +133,9 @@ namespace Flasher.Disks.Win32
 		/// </summary>
 		private SafeFileHandle UnmountVolume(string volume)
 		{
-			string volumePath = @"\\.\" + volume;
+			// A volume id is a device path already (\\?\Volume{...}\); without its trailing separator it
+			// opens the volume rather than its root folder.
+			string volumePath = volume.StartsWith(@"\\?\") ? volume.TrimEnd('\\') : @"\\.\" + volume;
 
 			_logger.Debug("Unmounting volume '{VolumePath}'...", volumePath);
 
@@ -190,7 +201,17 @@ namespace Flasher.Disks.Win32
 
 			progress.Report(new WriteProgress { Operation = WriteProgress.OperationType.OpenDrive });
 			_logger.Information("Opening drive '{Drive}'...", drive);
-			SafeFileHandle handle = OpenDrive(drive);
+			SafeFileHandle handle;
+			try
+			{
+				handle = OpenDrive(drive);
+			}
+			catch (Exception)
+			{
+				// The volumes dismounted above are released, so they do not stay locked.
+				ReleasePartitions(partitionHandles);
+				throw;
+			}
 
 			byte[] buffer = new byte[_maxBufferSize];
 			int buffered = 0;

@@ -126,6 +126,7 @@ namespace Flasher.UI.Controls
         private static void OnValueChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
             ((Steps)sender).ViewModel.SetActiveStep((int) e.NewValue);
+            ((Steps)sender).RaiseEvent(new RoutedPropertyChangedEventArgs<int>((int) e.OldValue, (int) e.NewValue, ValueChangedEvent));
         }
 
 

@@ -322,7 +322,8 @@ namespace Flasher.UI.ViewModels
 
         /// <summary>
         /// A step that fails its check returns early and stays on the same page. Otherwise the
-        /// switch falls through to the increment below.
+        /// switch falls through to the increment below, but for the last step, which goes back to
+        /// the first.
         /// </summary>
         private void GoNextStep()
         {
@@ -354,7 +355,7 @@ namespace Flasher.UI.ViewModels
                     // reset current step so we will get right result if user will return to app window
                     CurrentStep = FirstStep;
                     Finished?.Invoke(parameters);
-                    break;
+                    return;
                 default:
                     return;
             }

@@ -281,6 +281,7 @@ namespace Flasher.UI.ViewModels
                 ErrorType = ErrorType.WriteError;
                 ErrorMessage = ex.Message;
                 _logger.Error(ex, "Failed to write image: {Message}", ex.Message);
+                Actions.LogOnError(_logger, imageFile.Stream.Dispose, "Warning: failed to close image stream");
                 return;
             }
 

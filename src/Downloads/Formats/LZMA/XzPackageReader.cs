@@ -37,8 +37,9 @@ namespace Flasher.Downloads.Formats.LZMA
 			catch (Exception e)
 			{
 				// A failed size lookup is only logged, leaving the size at zero, so callers may
-				// receive a size of zero.
+				// receive a size of zero. It may have left the stream anywhere, so it is rewound here.
 				_logger.Warning(e, "Failed to calculate uncompressed XZ archive size of file {FileName}", fileInfo.FileName);
+				fileSteam.Seek(0, SeekOrigin.Begin);
 			}
 
 			Stream imageStream = await Task.Run(() => new XZStream(fileSteam), cancelToken);
