@@ -167,13 +167,11 @@ namespace Flasher.UI.ViewModels
                 throw new ArgumentException($"Invalid argument type: {arg.GetType()}", nameof(arg));
             }
 
-            var selectedType = (InstallationType) arg;
-            InstallationType = selectedType;
+            InstallationType = (InstallationType) arg;
             _logger.Information("Selected image type: {InstallType}", InstallationType);
 
-            // Compares against enum value 0. Reset runs this command right after moving to
-            // FirstStep.
-            if (CurrentStep != 0)
+            // Reset runs this command right after moving to FirstStep.
+            if (CurrentStep != FirstStep)
             {
                 CurrentStep++;
             }
@@ -203,8 +201,8 @@ namespace Flasher.UI.ViewModels
         private RelayCommand? _goBackCommand;
         public RelayCommand GoBackCommand => _goBackCommand ?? (_goBackCommand = new RelayCommand(_ =>
         {
-            // Going back stops at enum value 0.
-            if (_currentStep <= 0)
+            // Going back stops at the first step.
+            if (_currentStep <= FirstStep)
             {
                 return;
             }
