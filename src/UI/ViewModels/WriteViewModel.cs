@@ -188,8 +188,7 @@ namespace Flasher.UI.ViewModels
 
             try
             {
-                var file = await _imageStorageMediator.GetPackageImage(installParams.Package, _cancellationTokenSource.Token);
-                imageFile = file;
+                imageFile = await _imageStorageMediator.GetPackageImage(installParams.Package, _cancellationTokenSource.Token);
             }
             catch (NetworkOfflineException e)
             {
