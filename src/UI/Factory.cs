@@ -48,8 +48,8 @@ namespace Flasher.UI
             DriveManager = new WmiDriveManager(logger);
             PackageRegistry = new PackageRegistry(logger, HttpClient, "https://download.installer.example", "VERSIONS.txt");
             PackageStorage = new PackageStorage(logger, DriveManager, userDirPath, packageExtractor);
-            // Writes go to the drive in 1048576-byte (1 MiB) chunks.
-            DriveImageWriter = new DriveImageWriter(logger, DriveManager, 1048576);
+            // Writes go to the drive in chunks of the writer's default buffer size (1 MiB).
+            DriveImageWriter = new DriveImageWriter(logger, DriveManager);
 
             PackageRegistryMediator = new PackageRegistryMediator(logger, PackageRegistry, PackageStorage);
             // Downloaded and unpacked images are staged under the temp folder, while packages live
