@@ -12,7 +12,7 @@ namespace Flasher.Downloads.Formats.LZMA
 	/// </summary>
 	public class XzFileInfo
 	{
-		private const int XzHeaderSize = 12;
+		private const int XzFooterSize = 12;
 
 		/// <summary>
 	    /// Gets uncompressed size of seekable XZ archive stream
@@ -32,12 +32,12 @@ namespace Flasher.Downloads.Formats.LZMA
 			}
 
 			// read stream footer - fixed size (12 bytes) part of stream at stream end
-			fileStream.Seek(-XzHeaderSize, SeekOrigin.End);
+			fileStream.Seek(-XzFooterSize, SeekOrigin.End);
 			// The footer's backward size gives how far the index sits before the footer.
 			XZFooter footer = XZFooter.FromStream(fileStream);
 
 			// read index data - dynamic size part of file
-			fileStream.Seek(-(XzHeaderSize + footer.BackwardSize), SeekOrigin.End);
+			fileStream.Seek(-(XzFooterSize + footer.BackwardSize), SeekOrigin.End);
 			// The index starts 12 footer bytes plus backward size before the end, e.g. a 40-byte
 			// index sits 52 bytes from the end.
 			XZIndex index = XZIndex.FromStream(fileStream, indexMarkerAlreadyVerified: false);
@@ -47,7 +47,7 @@ namespace Flasher.Downloads.Formats.LZMA
 
 			// sum block sizes
 			ulong uncompressedSize = index.Records.Select(r => r.UncompressedSize)
-				.Aggregate((acc, x) => acc += x);
+				.Aggregate((acc, x) => acc + x);
 
 			// Aggregate without a seed throws on an index with no records; the sum wraps silently
 			// if it exceeds ulong.
