@@ -114,8 +114,6 @@ namespace Flasher.UI.Controls
             remove => RemoveHandler(ValueChangedEvent, value);
         }
 
-        private StepsViewModel _viewModel = new();
-
         public Steps()
         {
             InitializeComponent();
