@@ -35,7 +35,7 @@ namespace Flasher.Disks
 		{
 			// Null when there are no partitions; otherwise partitions without mount points are
 			// skipped.
-			if (Partitions == null || Partitions?.Count == 0)
+			if (Partitions == null || Partitions.Count == 0)
 			{
 				return null;
 			}

@@ -64,14 +64,14 @@ namespace Flasher.Disks.Win32
 			{
 				int hr = Marshal.GetHRForLastWin32Error();
 				lockHandle.Dispose();
-				throw new DriveOpenException(drive, $"Failed to open drive", hr);
+				throw new DriveOpenException(drive, "Failed to open drive", hr);
 			}
 
 			if (!Kernel32.DeviceIoControl(lockHandle, IoControlCode.FSCTL_LOCK_VOLUME, IntPtr.Zero, 0, IntPtr.Zero, 0, out int _, IntPtr.Zero))
 			{
 				int hr = Marshal.GetHRForLastWin32Error();
 				lockHandle.Dispose();
-				throw new DriveLockException(drive, $"Failed to lock drive", hr);
+				throw new DriveLockException(drive, "Failed to lock drive", hr);
 			}
 
 			return lockHandle;
