@@ -11,6 +11,6 @@ namespace Flasher.Downloads
         /// </summary>
         string FileExtension { get; }
 
-        Task<ArchiveInfo> ReadPackageArchive(Package.FileInfo fileInfo, Stream fileSteam, CancellationToken cancelToken);
+        Task<ArchiveInfo> ReadPackageArchive(Package.FileInfo fileInfo, Stream fileStream, CancellationToken cancelToken);
     }
 }

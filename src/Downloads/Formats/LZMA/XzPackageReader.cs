@@ -24,7 +24,7 @@ namespace Flasher.Downloads.Formats.LZMA
 		}
 
 
-		public async Task<ArchiveInfo> ReadPackageArchive(Package.FileInfo fileInfo, Stream fileSteam, CancellationToken cancelToken)
+		public async Task<ArchiveInfo> ReadPackageArchive(Package.FileInfo fileInfo, Stream fileStream, CancellationToken cancelToken)
 		{
 			ulong uncompressedSize = 0;
 
@@ -32,17 +32,17 @@ namespace Flasher.Downloads.Formats.LZMA
 			{
 				// The size lookup also rewinds the stream to the start, which the decompressor
 				// below depends on.
-				uncompressedSize = await Task.Run(() => XzFileInfo.GetUncompressedSize(fileSteam), cancelToken);
+				uncompressedSize = await Task.Run(() => XzFileInfo.GetUncompressedSize(fileStream), cancelToken);
 			}
 			catch (Exception e)
 			{
 				// A failed size lookup is only logged, leaving the size at zero, so callers may
 				// receive a size of zero. It may have left the stream anywhere, so it is rewound here.
 				_logger.Warning(e, "Failed to calculate uncompressed XZ archive size of file {FileName}", fileInfo.FileName);
-				fileSteam.Seek(0, SeekOrigin.Begin);
+				fileStream.Seek(0, SeekOrigin.Begin);
 			}
 
-			Stream imageStream = await Task.Run(() => new XZStream(fileSteam), cancelToken);
+			Stream imageStream = await Task.Run(() => new XZStream(fileStream), cancelToken);
 
 			// Sizes above long.MaxValue become negative in this cast.
 			return new ArchiveInfo(imageStream, (long)uncompressedSize);

@@ -28,11 +28,11 @@ namespace Flasher.Downloads.Formats.Zip
 		}
 
 
-		public async Task<ArchiveInfo> ReadPackageArchive(Package.FileInfo fileInfo, Stream fileSteam, CancellationToken cancelToken)
+		public async Task<ArchiveInfo> ReadPackageArchive(Package.FileInfo fileInfo, Stream fileStream, CancellationToken cancelToken)
 		{
 			string imageFileName = fileInfo.ImageFileName;
 
-			ZipArchive archive = await Task.Run(() => ZipArchive.Open(fileSteam), cancelToken);
+			ZipArchive archive = await Task.Run(() => ZipArchive.Open(fileStream), cancelToken);
 
 			try
 			{
